@@ -1,0 +1,28 @@
+using System;
+using Pellefen.Common.Utils.DataConverters;
+
+namespace Pellefen.PELNOTOR.LorraVik.EventLogSetPoint.Frequency.Data;
+
+public class SetPointFrequencyConverter : IConverter<SetPointFrequency>
+{
+    /// <summary>
+    /// Reads the first 8 bytes in machine byte order. Throws if data is shorter than 8 bytes.
+    /// </summary>
+    public SetPointFrequency ToValue(byte[] data)
+    {
+        var val = BitConverter.ToUInt64(data);
+        return new SetPointFrequency { PackedValue = val };
+    }
+
+    public byte[] ToByteArray(SetPointFrequency value)
+    {
+        var val = value.PackedValue;
+        return BitConverter.GetBytes(val);
+    }
+
+    public int GetDataTypeSize()
+    {
+        // Must match the 8-byte PackedValue overlay.
+        return 8;
+    }
+}
