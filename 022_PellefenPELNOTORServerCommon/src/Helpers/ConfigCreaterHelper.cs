@@ -8,7 +8,7 @@ namespace Pellefen.PELNOTOR.Server.Common.Helpers
         {
             var path = Path.Combine(AppContext.BaseDirectory, configName);
 
-            if (File.Exists(configName)) return false;
+            if (File.Exists(path)) return false;
 
             var settings = new GeneralAppSettings 
             {
@@ -24,8 +24,8 @@ namespace Pellefen.PELNOTOR.Server.Common.Helpers
                 }
             };
 
-            var serializer = new ConfigSerializer<GeneralAppSettings>(configName);
-            serializer.Save(settings);
+            var serializer = new ConfigSerializer<GeneralAppSettings>(path);
+            serializer.Save(settings).GetAwaiter().GetResult();
             return true;
         }
     }
