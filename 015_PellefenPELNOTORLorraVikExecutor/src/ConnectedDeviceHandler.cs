@@ -316,8 +316,8 @@ namespace Pellefen.PELNOTOR.LorraVik.Executor
                 operatorName = iccidInfo?.Operator ?? "Неизвестно";
             }
 
-            // The initial values apply only to a new device. An existing one keeps its
-            // LastSessionDate and NetworkAddress, because neither is updated below.
+            // The initial values apply only to a new device; an existing one gets this session's
+            // date and network address below, with the other session values.
             var deviceModel = existingDevice ?? new DeviceModel
             {
                 SerialNumber = device.FactoryNumber,
@@ -333,6 +333,8 @@ namespace Pellefen.PELNOTOR.LorraVik.Executor
             // Each identification counts as one session, so a new device is saved with a count of
             // 1.
             deviceModel.TotalSessions++;
+            deviceModel.LastSessionDate = DateTime.Now;
+            deviceModel.NetworkAddress = device.NetworkAddress;
             deviceModel.Operator = operatorName;
             deviceModel.Iccid = iccid;
             deviceModel.SignalLevel = signalLevel;

@@ -45,7 +45,7 @@ public class LorraViksExecutor : ILorraViksExecutor
         var numberOfPreviousResults = await _lorraVikResultService.GetCountByDeviceId(device.Model.Id.Value);
         // The page size equals the stored count, so every previous result for the device comes
         // back in one page, ordered newest first.
-        var previousResults = await _lorraVikResultService.GetTaskResultsByDeviceId(device.Model.Id.Value, numberOfPreviousResults, 0, nameof(TaskResult.StartTime), OrderMode.Descendant);
+        var previousResults = await _lorraVikResultService.GetTaskResultsByDeviceId(device.Model.Id.Value, numberOfPreviousResults, 0, nameof(TaskResult.StartTime), OrderMode.DESC);
 
         var tasksResults = previousResults.ToList();
         
@@ -56,9 +56,9 @@ public class LorraViksExecutor : ILorraViksExecutor
         foreach (var task in getTasks)
         {
             var taskModel = tasks.First(t => t.Id == task.id);
-            // The list is ordered newest first, so LastOrDefault picks the earliest stored result
-            // for this task, not the latest.
-            var previousTaskResult = tasksResults.LastOrDefault(tr => tr.TaskModel.Id == taskModel.Id);
+            // The list is ordered newest first, so FirstOrDefault picks the latest stored result
+            // for this task.
+            var previousTaskResult = tasksResults.FirstOrDefault(tr => tr.TaskModel.Id == taskModel.Id);
                 
             // A task with no stored result, or whose selected result failed, runs again on this
             // connection.

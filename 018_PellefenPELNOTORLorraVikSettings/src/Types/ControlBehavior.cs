@@ -9,5 +9,7 @@ public enum ControlBehavior
     Password,
     Container,
     Inline,
-    File
+    File,
+    ReadOnly,
+    SearchFile
 };

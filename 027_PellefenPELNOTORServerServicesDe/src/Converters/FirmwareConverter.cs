@@ -33,7 +33,7 @@ public class FirmwareConverter : IConverter<FirmwareInformation>
 		var revision = bytes[6];
 		// Modification is split across the record: its low byte sits at offset 3 and its high byte
 		// at offset 7, so both bytes are gathered here in that order.
-		var modification = BitConverter.ToUInt16([bytes[7], bytes[3]]);
+		var modification = BitConverter.ToUInt16([bytes[3], bytes[7]]);
 
 		var firmwareInformation = FirmwareInformation.CreateInstance(productCode, hardwareVersion, softwareVersion, revision, modification);
 

@@ -21,7 +21,7 @@ public class DeviceSpecificationsService: IDeviceSpecificationsService
     /// </summary>
     public async Task LoadIccidsAsync()
     {
-        var iccidFilesPath = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath)!, "ICCID");
+        var iccidFilesPath = Path.Combine(AppContext.BaseDirectory, "ICCID");
         
         if (!Directory.Exists(iccidFilesPath))
             throw new ArgumentException("Directory " + iccidFilesPath + " does not exist");

@@ -115,7 +115,7 @@ public class DevicesService : IDevicesService
     /// Results are mapped lazily, so the sequence is converted on each enumeration.
     /// </summary>
     public async Task<IEnumerable<DeviceModel>> GetVisibleDevices(int limit = 10, int offset = 0,
-        string orderByField = "Id", OrderMode orderMode = OrderMode.Asc)
+        string orderByField = "Id", OrderMode orderMode = OrderMode.ASC)
     {
         var dtoList = await _devicesRepository.GetDevices(limit, offset, orderByField, orderMode);
 

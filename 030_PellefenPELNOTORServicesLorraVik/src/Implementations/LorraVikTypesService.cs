@@ -28,9 +28,9 @@ public class LorraVikTypesService : ILorraVikTypesService
         repository = taskTypesRepository;
         provider = taskTypesProvider;
 
-        // A missing "Tasks:Path" setting falls back to the application base directory itself,
-        // because an empty segment adds nothing to the combined path.
-        tasksPath = Path.Combine(AppContext.BaseDirectory, configuration["Tasks:Path"] ?? string.Empty);
+        // A missing "AppSettings:TasksPath" setting falls back to the application base directory
+        // itself, because an empty segment adds nothing to the combined path.
+        tasksPath = Path.Combine(AppContext.BaseDirectory, configuration["AppSettings:TasksPath"] ?? string.Empty);
     }
 
     public async Task<int> GetCount()

@@ -17,13 +17,13 @@ public interface ILorraVikResultService
         int limit = 10,
         int offset = 0,
         string orderByField = nameof(TaskResult.StartTime),
-        OrderMode orderMode = OrderMode.Descending);
+        OrderMode orderMode = OrderMode.DESC);
 
     Task<IEnumerable<TaskResult>> GetTaskResultsByDeviceId(Guid deviceId,
         int limit = 10,
         int offset = 0,
         string orderByField = nameof(TaskResult.StartTime),
-        OrderMode orderMode = OrderMode.Descending);
+        OrderMode orderMode = OrderMode.DESC);
 
     /// <summary>
     /// Returns the stored result, which may differ from the model passed in.

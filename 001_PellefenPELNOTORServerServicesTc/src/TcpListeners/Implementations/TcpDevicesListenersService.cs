@@ -57,6 +57,10 @@ public class TcpDevicesListenersService : BackgroundService
             {
                 _logger.LogError(ex, "TCP listeners removing sync failed");
             }
+
+            // The stored ports are read again after a pause, so the database is not queried in a
+            // busy loop.
+            await Task.Delay(TimeSpan.FromSeconds(2), stoppingToken);
         }
     }
 

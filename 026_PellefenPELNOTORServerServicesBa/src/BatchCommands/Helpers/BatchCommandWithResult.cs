@@ -18,11 +18,9 @@ public abstract class BatchCommandWithResult<T> : ICommandWithResult<T>
 
     public async Task<T> GetResultAsync(CancellationToken ct = default)
     {
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        // Waiting gives up after 10 seconds even if the command later completes; the command
-        // itself is not cancelled.
-        linked.CancelAfter(TimeSpan.FromSeconds(10));
-        return await _tcs.Task.WaitAsync(linked.Token);
+        // Waiting gives up after 10 seconds with a TimeoutException even if the command later
+        // completes; the command itself is not cancelled.
+        return await _tcs.Task.WaitAsync(TimeSpan.FromSeconds(10), ct);
     }
 
     /// <summary>
