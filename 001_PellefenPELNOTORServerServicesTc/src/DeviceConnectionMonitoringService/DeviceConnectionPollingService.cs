@@ -1,7 +1,7 @@
 /*
  * Runs as a hosted background loop that pings every registered device socket each round and
  * removes those that stop answering. A round works on a snapshot of the registry. It skips clients
- * that are gone or disconnected, devices whose local port has a commutation session, and wrappers
+ * that are gone or disconnected, devices whose client port has a commutation session, and wrappers
  * already claimed. It then pings the remaining devices one at a time. A good ping refreshes the
  * wrapper's last-seen time. A failed one removes the connection through the registry, which closes
  * the socket and saves that time.
@@ -84,12 +84,12 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.DeviceConnectionMonitorin
                 if (client == null || !wrapper.Connected)
                     continue;
 
-                // The socket's local endpoint port is used for the commutation check and for logs,
-                // while removal uses the wrapper's CommonPort.
+                // The socket's local endpoint port is used for logs, while the commutation check and
+                // removal use the wrapper's CommonPort, the client port that sessions are keyed by.
                 int devicePort = ((System.Net.IPEndPoint)client.Client.LocalEndPoint).Port;
 
-                // No ping byte is sent on a socket whose port has a commutation session.
-                if (_commutationRegistry.TryGet(devicePort, out _))
+                // No ping byte is sent to a device whose client port has a commutation session.
+                if (_commutationRegistry.TryGet(wrapper.CommonPort, out _))
                     continue;
 
                 // When another poll still holds the wrapper, it is skipped this round.
