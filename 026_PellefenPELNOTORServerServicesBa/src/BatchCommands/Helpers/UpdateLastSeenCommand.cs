@@ -1,28 +1,18 @@
-using Microsoft.Extensions.DependencyInjection;
 using Pellefen.PELNOTOR.Server.Data.Access.Repositories.Devices;
 
 namespace Pellefen.PELNOTOR.Server.Services.BatchProcessor.BatchCommands.Helpers;
 
 /// <summary>
-/// Sets the last-seen time of the device holding the client port; the outcome goes to the waiting
-/// caller.
+/// Sets the last-seen time of the device holding the client port.
 /// </summary>
-public class UpdateLastSeenCommand : BatchCommandWithResult<bool>
+public class UpdateLastSeenCommand : DevicesRepositoryCommand<bool>
 {
     public required int Port { get; init; }
     public required DateTime LastSeen { get; init; }
 
-    public override async Task ExecuteAsync(IServiceScopeFactory scopeFactory, CancellationToken ct)
+    protected override async Task<bool> RunAsync(IDevicesRepository repository)
     {
-        try
-        {
-            using var scope = scopeFactory.CreateScope();
-            await scope.ServiceProvider.GetRequiredService<IDevicesRepository>().UpdateLastSeenAsync(Port, LastSeen);
-            SetResult(true);
-        }
-        catch (Exception ex)
-        {
-            SetException(ex);
-        }
+        await repository.UpdateLastSeenAsync(Port, LastSeen);
+        return true;
     }
 }
