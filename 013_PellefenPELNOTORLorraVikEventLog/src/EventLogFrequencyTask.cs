@@ -40,8 +40,8 @@ public class EventLogFrequencyTask : ILorraVik<EventLogFrequencyTaskSettings>
         {
             await device.UnlockDeviceAsync(Settings.DevicePassword.Value);
 
-            ParameterSpecification setPointVoltageParameter = device.Specification.GetRequiredParameter("event-log-setpoint-voltage");
-            var setPointFrequency = await ParameterAccessFactory.GetParameterAccess(device.ParameterAccessConfig, setPointVoltageParameter).AsSpecificType<SetPointFrequency>(new SetPointFrequencyConverter()).ReadAsync();
+            ParameterSpecification setPointFrequencyParameter = device.Specification.GetRequiredParameter("event-log-setpoint-frequency");
+            var setPointFrequency = await ParameterAccessFactory.GetParameterAccess(device.ParameterAccessConfig, setPointFrequencyParameter).AsSpecificType<SetPointFrequency>(new SetPointFrequencyConverter()).ReadAsync();
 
             // Settings are whole hertz and the device stores hundredths, so 50 Hz becomes 5000.
             // The product is an int cast to ushort, so only values up to 655 Hz fit.
@@ -50,7 +50,7 @@ public class EventLogFrequencyTask : ILorraVik<EventLogFrequencyTaskSettings>
             setPointFrequency.NormallyAcceptableValueMaximum = (ushort)(Settings.NormallyAcceptableValueMaximum * 100);
             setPointFrequency.NormallyAcceptableValueMinimum = (ushort)(Settings.NormallyAcceptableValueMinimum * 100);
 
-            await ParameterAccessFactory.GetParameterAccess(device.ParameterAccessConfig, setPointVoltageParameter).AsSpecificType<SetPointFrequency>(new SetPointFrequencyConverter()).WriteAsync(setPointFrequency);
+            await ParameterAccessFactory.GetParameterAccess(device.ParameterAccessConfig, setPointFrequencyParameter).AsSpecificType<SetPointFrequency>(new SetPointFrequencyConverter()).WriteAsync(setPointFrequency);
 
             return LorraVikResult.Ok();
         }

@@ -1,7 +1,6 @@
 namespace Pellefen.PELNOTOR.LorraVik.EventLogSetPoint.OtherLimits
 {
     using Pellefen.PELNOTOR.LorraVik.Interfaces;
-    using Pellefen.PELNOTOR.LorraVik.PellefenHttpModule.Json.Converters;
     using Pellefen.PELNOTOR.LorraVik.SettingsScheme;
     using Pellefen.PELNOTOR.LorraVik.SettingsScheme.Models;
     using Pellefen.PELNOTOR.LorraVik.SettingsScheme.SerializeAttributes;

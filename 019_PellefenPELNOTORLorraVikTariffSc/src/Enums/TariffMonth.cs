@@ -4,7 +4,7 @@ namespace Pellefen.PELNOTOR.LorraVik.TariffScheduler.Data.Enums;
 
 /// <summary>
 /// Values 1-12 are months. 253 and 254 are the summer and winter time markers and 255 matches any.
-/// The member name Spetember is what Enum.TryParse matches in XML text.
+/// The member names are what Enum.TryParse matches in XML text.
 /// </summary>
 public enum TariffMonth
 {
@@ -27,7 +27,7 @@ public enum TariffMonth
     [Description("Август")]
     August = 8,
     [Description("Сентябрь")]
-    Spetember = 9,
+    September = 9,
     [Description("Октябрь")]
     October = 10,
     [Description("Ноябрь")]

@@ -1,6 +1,5 @@
 using System.Text;
 using Pellefen.PELNOTOR.LorraVik.Interfaces;
-using Pellefen.PELNOTOR.LorraVik.SettingsScheme.Helpers;
 using Pellefen.PELNOTOR.LorraVik.TariffScheduler.Data.DlmsModels;
 using Pellefen.PELNOTOR.LorraVik.TariffScheduler.Data.Enums;
 using Pellefen.PELNOTOR.LorraVik.TariffScheduler.Data.Helpers;

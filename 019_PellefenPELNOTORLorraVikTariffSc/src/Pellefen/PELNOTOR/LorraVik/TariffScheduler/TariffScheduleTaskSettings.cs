@@ -1,6 +1,4 @@
-using Pellefen.PELNOTOR.LorraVik.SettingsScheme.Attributes;
 using Pellefen.PELNOTOR.LorraVik.SettingsScheme.Types;
-using Pellefen.PELNOTOR.LorraVik.SettingsScheme.Helpers;
 using Pellefen.PELNOTOR.LorraVik.SettingsScheme.Models;
 using Pellefen.PELNOTOR.LorraVik.SettingsScheme.SerializeAttributes;
 
