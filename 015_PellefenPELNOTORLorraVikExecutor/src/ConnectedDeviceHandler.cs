@@ -65,12 +65,11 @@ namespace Pellefen.PELNOTOR.LorraVik.Executor
             // IdentifyRequest keeps null entries for addresses that failed. They are dropped here,
             // so the returned list holds only devices that were identified.
             var validDevices = devices.Where(d => d is not null).ToList();
-            var tasks = new List<Task>();
 
             foreach (var device in validDevices)
             {
-                // Models are fetched one device at a time, so each device is saved before the next
-                // one is looked up. The task runs themselves go on concurrently.
+                // Models are fetched and tasks run one device at a time: the devices share this
+                // scope's database connection, which serves one command at a time.
                 DeviceModel deviceModel = await GetDeviceModel(device);
 
                 // A device with no saved model gets no tasks run, but it is still returned with
@@ -78,7 +77,9 @@ namespace Pellefen.PELNOTOR.LorraVik.Executor
                 if (deviceModel is not null)
                 {
                     device.Model = deviceModel;
-                    tasks.Add(_tasksExecutor.ExecuteTasks(device));
+                    // If a device's tasks fail, the exception comes out of here and the devices
+                    // are not returned.
+                    await _tasksExecutor.ExecuteTasks(device);
                 }
                 else
                 {
@@ -86,9 +87,6 @@ namespace Pellefen.PELNOTOR.LorraVik.Executor
                 }
             }
 
-            // Waits for every device's tasks. If any of them fails, the exception comes out of
-            // here and the devices are not returned.
-            await Task.WhenAll(tasks);
             return validDevices;
         }
 

@@ -58,6 +58,24 @@ public class DeviceConnectionTests
     }
 
     [Fact]
+    public async Task Several_meters_behind_one_modem_are_each_saved_with_a_client_port_and_run_their_tasks()
+    {
+        await using var bed = await DeviceTestBed.StartAsync();
+        using var scope = bed.Scope();
+        foreach (var serial in new[] { 12345011, 12345012 })
+            await CreateTask(scope, ArchivePeriodType, serial, $$"""{"DevicePassword":{{DeviceTestBed.Password}},"Period":{{serial % 100}}}""");
+        var meter = DeviceTestBed.Meter(12345011, 12345012);
+
+        await bed.SessionAsync(meter, DeviceTestBed.FirstClientPort + 1);
+
+        var devices = scope.Get<IDevicesService>();
+        Assert.NotEqual((await devices.GetDeviceBySerialNumber(12345011)).ClientPort, (await devices.GetDeviceBySerialNumber(12345012)).ClientPort);
+        Assert.Equal(new byte[] { 11 }, meter.GetValue(12345011, "archive-period"));
+        Assert.Equal(new byte[] { 12 }, meter.GetValue(12345012, "archive-period"));
+        Assert.Equal(2, await scope.Get<ILorraVikResultService>().GetCount());
+    }
+
+    [Fact]
     public async Task A_device_is_saved_once_per_serial_on_the_first_free_client_port_until_none_is_left()
     {
         await using var bed = await DeviceTestBed.StartAsync(clientPorts: 2);

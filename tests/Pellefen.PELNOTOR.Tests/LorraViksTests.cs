@@ -67,22 +67,6 @@ public class LorraViksTests
     }
 
     [Fact]
-    public async Task Task_types_are_listed_as_detected_with_their_settings_view()
-    {
-        await using var bed = await DeviceTestBed.StartAsync();
-        using var scope = bed.Scope();
-        var types = scope.Get<ILorraVikTypesService>();
-
-        Assert.True(Assert.Single(await types.GetTaskTypes(), t => t.Id == ArchivePeriodType).IsDetected);
-        var archive = await types.GetTaskType(ArchivePeriodType);
-        var properties = archive.Settings!.RootElement.GetProperty("Properties");
-        Assert.Equal("password", properties.GetProperty("DevicePassword").GetProperty("Type").GetString());
-        Assert.Equal("number", properties.GetProperty("Period").GetProperty("Type").GetString());
-        Assert.Equal("Период изменяемого архива", properties.GetProperty("Period").GetProperty("DisplayName").GetString());
-        await Assert.ThrowsAsync<ArgumentException>(() => types.GetTaskType(Guid.NewGuid()));
-    }
-
-    [Fact]
     public async Task Listened_ports_are_created_listed_and_deleted()
     {
         await using var bed = await DeviceTestBed.StartAsync();

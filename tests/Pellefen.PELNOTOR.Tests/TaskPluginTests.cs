@@ -62,6 +62,7 @@ public class TaskPluginTests
 
         Assert.Equal(12, await types.GetCount());
         Assert.Equal(AllTypes.Order(), (await types.GetTaskTypes()).Where(t => t.IsDetected).Select(t => t.Id!.Value).Order());
+        await Assert.ThrowsAsync<ArgumentException>(() => types.GetTaskType(Guid.NewGuid()));
         var views = new Dictionary<Guid, JsonElement>();
         foreach (var type in AllTypes)
         {
