@@ -42,8 +42,8 @@ public class BlacklistedIpBackgroundService : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         // The scope is disposed only after LoadCacheAsync has been awaited, so the resolved
-        // service and cache stay usable while records are read.
-        var scope = serviceProvider.CreateScope();
+        // service and cache stay usable while records are read; it is disposed on failure too.
+        using var scope = serviceProvider.CreateScope();
         
         IBlacklistedIpService blacklistedIpService = scope.ServiceProvider.GetRequiredService<IBlacklistedIpService>();
         IBlacklistedIpCache cache = scope.ServiceProvider.GetRequiredService<IBlacklistedIpCache>();
@@ -92,9 +92,16 @@ public class BlacklistedIpBackgroundService : BackgroundService
                 // deleted; one created six days ago is kept until a later pass.
                 if (DateTime.Now - blacklistedIp.CreatedAt >= TimeSpan.FromDays(7))
                 {
-                    // Delete throws if the row has already gone. The catch below then ends the
-                    // rest of this pass and only logs the failure.
-                    await blacklistedIpService.Delete(blacklistedIp.Id!.Value);
+                    // Delete throws if the row has already gone. That failure is logged and the
+                    // pass goes on with the remaining records.
+                    try
+                    {
+                        await blacklistedIpService.Delete(blacklistedIp.Id!.Value);
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.LogError(ex, "Failed to delete blacklisted address {Address}", blacklistedIp.Address);
+                    }
                 }
             }
             

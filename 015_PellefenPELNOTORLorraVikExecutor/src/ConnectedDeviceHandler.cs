@@ -134,9 +134,9 @@ namespace Pellefen.PELNOTOR.LorraVik.Executor
         /// <returns>Список спецификаций модулей устройства</returns>
         private List<ModuleSpecification> GetDeviceModules(Device.Specification.Devices.DeviceSpecification currentSpecification)
         {
-            // Builds the union of all known module ids and the ones this specification lists. Only
-            // ids that exist in the shared list can be matched below.
-            List<string> modulesName = _specificationsService?.Modules?.Select(m => m.Id).Union(currentSpecification.Modules).ToList();
+            // Keeps the module ids this specification lists that exist in the shared list, so the
+            // device gets only its own modules.
+            List<string> modulesName = _specificationsService?.Modules?.Select(m => m.Id).Intersect(currentSpecification.Modules).ToList();
             if (modulesName == null || modulesName.Count == 0)
             {
                 return [];
@@ -308,9 +308,9 @@ namespace Pellefen.PELNOTOR.LorraVik.Executor
 
             if (_specificationsService.Iccids != null)
             {
-                // Matching uses Contains, not a prefix test, and the first entry in the list that
-                // matches wins. A null GsmInfo throws here.
-                var iccidInfo = _specificationsService.Iccids.FirstOrDefault(i => device.GsmInfo.Iccid.Contains(i.IccidPrefix));
+                // Matching is a prefix test, and the first entry in the list that matches wins. A
+                // null GsmInfo throws here.
+                var iccidInfo = _specificationsService.Iccids.FirstOrDefault(i => device.GsmInfo.Iccid.StartsWith(i.IccidPrefix));
                 operatorName = iccidInfo?.Operator ?? "Неизвестно";
             }
 

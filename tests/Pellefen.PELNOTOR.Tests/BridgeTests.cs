@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using Pellefen.Device.Drivers.Protocol;
@@ -82,7 +83,12 @@ public class BridgeTests
         var ports = scope.Get<ITcpListenedPortsService>();
         var status = scope.Get<IDeviceConnectionStatusService>();
 
+        // The port is busy when it is created; once freed, a later sync starts listening on it.
+        var busy = new TcpListener(IPAddress.Any, port);
+        busy.Start();
         var created = await ports.CreateTcpListenedPorts(port, "added while running");
+        await Task.Delay(2500);
+        busy.Stop();
         await DeviceTestBed.WaitUntil(() => Task.FromResult(DeviceTestBed.IsListening(port)));
 
         var meter = new DeviceSimulator.SimulatedMeter(new DeviceSimulator.SimulatedMeterOptions

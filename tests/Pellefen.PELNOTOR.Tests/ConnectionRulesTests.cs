@@ -64,6 +64,12 @@ public class ConnectionRulesTests
         Assert.False(registry.RemoveDeviceConnection(port, ConnectionCloseReason.Disconnected));
         Assert.True(await IsClosedByServer(deletedPeer));
         Assert.Equal(new DateTime(2026, 1, 1), await status.GetLastSeenAsync(port));
+
+        // Closing the listener a removed connection came in on leaves the device's newer one alone.
+        var (again, _) = await SocketPair();
+        registry.RegisterDeviceConnection(7005, port, again);
+        registry.RemoveAllConnectionsByTcpPort(7003);
+        Assert.Same(again, registry.GetDeviceConnection(port).Client);
     }
 
     [Fact]

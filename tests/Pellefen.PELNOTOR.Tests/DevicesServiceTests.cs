@@ -1,3 +1,4 @@
+using Pellefen.PELNOTOR.Server.Data.Access.Repositories.Devices;
 using Pellefen.PELNOTOR.Server.Data.Access.Types;
 using Pellefen.PELNOTOR.Server.Models.Devices;
 using Pellefen.PELNOTOR.Server.Models.Tasks;
@@ -50,5 +51,8 @@ public class DevicesServiceTests
         Assert.Null(await devices.GetDeviceBySerialNumber(30000002));
         Assert.Equal(0, await results.GetCount());
         await Assert.ThrowsAsync<ArgumentException>(() => devices.DeleteDevices([]));
+        await Assert.ThrowsAsync<ArgumentException>(() => devices.DeleteDevices([saved[0].Id!.Value]));
+        await scope.Get<IDevicesRepository>().DeleteDevices([]);
+        Assert.Equal(2, await devices.GetCount());
     }
 }

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Pellefen.PELNOTOR.Server.Services.Files.Interfaces;
@@ -25,6 +26,20 @@ public class FilesTests
             await stream!.CopyToAsync(copy);
             Assert.Equal(content, copy.ToArray());
         }
+
+        // A stream that cannot seek, as a request body, is stored whole under its hash.
+        var packed = new MemoryStream();
+        using (var zip = new GZipStream(packed, CompressionMode.Compress, true))
+            zip.Write(content);
+        packed.Position = 0;
+        var unseekable = await files.UploadFile(new GZipStream(packed, CompressionMode.Decompress), "mode.xml");
+        await using (var stream = await files.DownloadFile(unseekable.Id!.Value))
+        {
+            var copy = new MemoryStream();
+            await stream!.CopyToAsync(copy);
+            Assert.Equal(content, copy.ToArray());
+        }
+        await files.DeleteFile(unseekable.Id!.Value);
 
         await File.WriteAllTextAsync(Path.Combine("FilesStorage", id.ToString()), "changed on disk");
         await Assert.ThrowsAsync<FileLoadException>(() => files.DownloadFile(id));

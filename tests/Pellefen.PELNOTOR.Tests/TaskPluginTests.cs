@@ -60,6 +60,7 @@ public class TaskPluginTests
         using var scope = bed.Scope();
         var types = scope.Get<ILorraVikTypesService>();
 
+        await Assert.ThrowsAsync<ArgumentException>(() => types.CreateTaskType(Guid.NewGuid(), "not loaded"));
         Assert.Equal(12, await types.GetCount());
         Assert.Equal(AllTypes.Order(), (await types.GetTaskTypes()).Where(t => t.IsDetected).Select(t => t.Id!.Value).Order());
         await Assert.ThrowsAsync<ArgumentException>(() => types.GetTaskType(Guid.NewGuid()));

@@ -61,6 +61,8 @@ public class UserManagementTests
         Assert.Equal("Login", Assert.Single(existing.ErrorMessages).PropertyName);
 
         await Assert.ThrowsAsync<ArgumentException>(() => users.ChangePassword(created.Id!.Value, "wrong-old", "password2"));
+        var shortNew = await Assert.ThrowsAsync<CustomValidationException>(() => users.ChangePassword(created.Id!.Value, "password1", "short"));
+        Assert.Equal("password", Assert.Single(shortNew.ErrorMessages).PropertyName);
         await Assert.ThrowsAsync<ArgumentException>(() => users.UpdateUser(created.Id!.Value, " ", 0));
         await Assert.ThrowsAsync<DataBaseException>(() => users.DeleteUser(Guid.NewGuid()));
 

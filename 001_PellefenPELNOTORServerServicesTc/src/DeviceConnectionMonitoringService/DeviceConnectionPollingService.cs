@@ -270,10 +270,15 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.DeviceConnectionMonitorin
 
         /// <summary>
         /// Goes through the registry with reason Disconnected. The registry saves last-seen, closes
-        /// the client and drops the port from the software client ports registry.
+        /// the client and drops the port from the software client ports registry. A wrapper that a
+        /// reconnection of the device has already replaced (and closed) is left alone, so the new
+        /// connection on the same common port stays.
         /// </summary>
         private void Remove(ConnectionWrapper wrapper)
         {
+            if (!ReferenceEquals(_connectionRegistry.GetDeviceConnection(wrapper.CommonPort), wrapper))
+                return;
+
             _connectionRegistry.RemoveDeviceConnection(
                 wrapper.CommonPort,
                 ConnectionCloseReason.Disconnected);

@@ -275,7 +275,7 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.Routing
         {
             // Rent returns an array of at least 2048 bytes, possibly larger, and each read may
             // fill its full length. The array goes back to the pool in the finally block on every
-            // exit.
+            // exit but a write timeout, whose abandoned write may still be reading it.
             var buffer = ArrayPool<byte>.Shared.Rent(2048);
             // The server-side local port of the input socket, used only to tag log lines.
             var localEndpoint = ((System.Net.IPEndPoint)input.Socket.LocalEndPoint!).Port;
@@ -351,6 +351,7 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.Routing
                             _logger.LogDebug("Write timeout to {Side} on port {Port}",
                                 isDeviceSide ? "software" : "device",
                                 port);
+                            buffer = null;
                             return isDeviceSide ? StopReason.SoftwareDisconnected : StopReason.DeviceDisconnected;
                         }
 
@@ -386,7 +387,8 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.Routing
             }
             finally
             {
-                ArrayPool<byte>.Shared.Return(buffer);
+                if (buffer != null)
+                    ArrayPool<byte>.Shared.Return(buffer);
             }
         }
 

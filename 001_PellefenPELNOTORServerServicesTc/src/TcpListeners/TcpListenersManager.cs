@@ -36,6 +36,8 @@ public class TcpListenersManager : IDisposable
         catch (SocketException)
         {
             _logger.LogError("Port {port} is already occupied", port);
+            _listeners.TryRemove(port, out _);
+            listener.Dispose();
         }
     }
 

@@ -95,7 +95,8 @@ public class UserManagementService : IUserManagementService
     }
     /// <summary>
     /// Throws ArgumentException when the user is missing or the old password does not match the
-    /// stored BCrypt hash; only after both checks pass is newPassword hashed and saved.
+    /// stored BCrypt hash, and CustomValidationException when newPassword breaks the rules of
+    /// CreateUser; only after these checks pass is newPassword hashed and saved.
     /// </summary>
     public async Task ChangePassword(Guid id, string oldPassword, string newPassword)
     {
@@ -105,6 +106,11 @@ public class UserManagementService : IUserManagementService
         // проверка старого пароля
         if (!BCrypt.Net.BCrypt.Verify(oldPassword, user.Password))
             throw new ArgumentException("Текущий пароль указан неверно", nameof(oldPassword));
+
+        // проверка нового пароля
+        var errors = ValidateUser(user.Login, user.UserName, newPassword);
+        if (errors.Count != 0)
+            throw new CustomValidationException("Change password validation error.", errors);
         //хэширование и обновление пользователя в базе
         user.Password = BCrypt.Net.BCrypt.HashPassword(newPassword);
         // The whole record read above is written back with only Password changed.

@@ -107,7 +107,8 @@ public class BlacklistedIpService : IBlacklistedIpService
         // Example: a new address starts at 0 and leaves with 1, and a cached record with 4 leaves
         // with 5. A record that came from the cache is the same object the cache holds, so the
         // cache sees the new count at once.
-        record.FailureAttempts++;
+        lock (record)
+            record.FailureAttempts++;
 
         _blacklistedIpCache.AddOrUpdate(record);
 
@@ -144,9 +145,10 @@ public class BlacklistedIpService : IBlacklistedIpService
     public async Task DeleteAll()
     {
         // Clearing the cache also resets IsLoaded, so the next lookup miss in GetByIpAddress
-        // reloads everything from the database.
-        _blacklistedIpCache.ClearBlacklist();
+        // reloads everything from the database; the rows are deleted first, so that reload cannot
+        // bring them back.
         await _blacklistedIpRepository.DeleteAllRecords();
+        _blacklistedIpCache.ClearBlacklist();
         
         _logger.LogInformation("Blacklist cleared");
     }

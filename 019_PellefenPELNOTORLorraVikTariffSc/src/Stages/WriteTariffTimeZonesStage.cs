@@ -31,11 +31,9 @@ public class WriteTariffTimeZonesStage
         // ID occupies the first payload byte; values above 255 are truncated by the cast.
         List<byte> payload = new List<byte>() { (byte)_dayId };
 
-        // Shifts each tariff number up by one, e.g. 0 becomes 1. This mutates the caller's
-        // objects, so running the stage twice on the same list adds 2.
-        foreach (var t in _timeZones)    { t.Tariff += 1; }
-
-        payload.AddRange(_timeZones.SelectMany(t => t.ToPayloadArray()).ToArray());
+        // Shifts each tariff number up by one in the payload, e.g. 0 becomes 1, on copies, so the
+        // caller's objects stay as they are and running the stage again sends the same bytes.
+        payload.AddRange(_timeZones.SelectMany(t => new DlmsTimeZone { Hour = t.Hour, Minute = t.Minute, Tariff = t.Tariff + 1 }.ToPayloadArray()).ToArray());
         
         ParameterSpecification spec = device.Specification.GetRequiredParameter("tariff-time-zones-write");
 

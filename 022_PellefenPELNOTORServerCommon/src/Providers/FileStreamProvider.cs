@@ -42,7 +42,7 @@ namespace Pellefen.PELNOTOR.Server.Common.Providers
                 if (!Directory.Exists(FILES_FOLDER))
                     Directory.CreateDirectory(FILES_FOLDER);
 
-                string tmpFilePath = Path.Combine(FILES_FOLDER, "tmp");
+                string tmpFilePath = Path.Combine(FILES_FOLDER, $"tmp{Guid.NewGuid()}");
                 File.WriteAllText(tmpFilePath, "access");
 
                 File.Delete(tmpFilePath);

@@ -131,7 +131,7 @@ public class DevicesService : IDevicesService
 
     /// <summary>
     /// Task results are deleted before the devices inside one transaction; a null or empty list
-    /// throws.
+    /// throws, and a failure rolls both back and is rethrown.
     /// </summary>
     public async Task DeleteDevices(IEnumerable<Guid> devicesIds)
     {
@@ -152,6 +152,8 @@ public class DevicesService : IDevicesService
         catch (Exception ex)
         {
             _logger.LogError("Failed to delete devices: {Message} {InnerMessage}", ex.Message, ex.InnerException?.Message);
+            await _database.RollbackTransactionAsync();
+            throw;
         }
         
     }

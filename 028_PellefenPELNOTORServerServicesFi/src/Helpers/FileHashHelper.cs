@@ -9,7 +9,7 @@ internal static class FileHashHelper
     /// </summary>
     public static async Task<string> CalculateFileHashAsync(Stream stream)
     {
-        var originalPosition = stream.Position;
+        var originalPosition = stream.CanSeek ? stream.Position : 0;
         
         try
         {
@@ -27,7 +27,8 @@ internal static class FileHashHelper
         {
             // Restores the caller's position so a later read or write starts where it did before
             // hashing.
-            stream.Position = originalPosition;
+            if (stream.CanSeek)
+                stream.Position = originalPosition;
         }
     }
 }

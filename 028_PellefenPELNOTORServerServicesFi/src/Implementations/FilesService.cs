@@ -65,7 +65,16 @@ public class FilesService : IFilesService
         try
         {
             // Hash is taken before writing; the helper restores the stream position so the write
-            // sees the same data.
+            // sees the same data. A stream that cannot seek is first read into memory, so that both
+            // see it.
+            if (!stream.CanSeek)
+            {
+                var buffered = new MemoryStream();
+                await stream.CopyToAsync(buffered);
+                buffered.Position = 0;
+                stream = buffered;
+            }
+
             string hash = await FileHashHelper.CalculateFileHashAsync(stream);
 
             await fileStreamProvider.WriteAsync($"{rndGuid}", stream);
@@ -119,6 +128,7 @@ public class FilesService : IFilesService
         // returned.
         if (hash != record.Hash)
         {
+            await stream.DisposeAsync();
             throw new FileLoadException("File hash does not match");
         }
 

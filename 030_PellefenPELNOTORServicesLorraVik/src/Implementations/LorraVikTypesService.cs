@@ -115,8 +115,14 @@ public class LorraVikTypesService : ILorraVikTypesService
             Name = name
         };
 
-        // The record is written before the implementation check, so an unknown id still leaves a
-        // stored row behind when the exception below is thrown.
+        // The implementation check comes before the record is written, so an unknown id leaves no
+        // stored row behind.
+        var tasks = provider.GetTaskTypes();
+        var lorraViks = tasks.SingleOrDefault(p => p.TypeId == id);
+
+        if (lorraViks == null)
+            throw new ArgumentException($"Task with id = {id} not found", nameof(id));
+
         var lorraVikTypeDto = await repository.CreateTaskType(taskTypeDto);
 
         TaskType taskType = new()
@@ -124,12 +130,6 @@ public class LorraVikTypesService : ILorraVikTypesService
             Id = lorraVikTypeDto.Id,
             Name = lorraVikTypeDto.Name
         };
-
-        var tasks = provider.GetTaskTypes();
-        var lorraViks = tasks.SingleOrDefault(p => p.TypeId == id);
-
-        if (lorraViks == null)
-            throw new ArgumentException($"Task with id = {id} not found", nameof(id));
 
         taskType.IsDetected = true;
 

@@ -77,6 +77,8 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.ConnectionRegistry.Implem
             if (!_deviceConnections.TryRemove(port, out var connection))
                 return false;
 
+            RemoveFromTcpIndex(connection);
+
             if (reason != ConnectionCloseReason.DeviceDeleted)
             {
                 // Fire-and-forget: the save runs in the background, and SaveDeviceLastSeenAsync
@@ -168,12 +170,14 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.ConnectionRegistry.Implem
             // it is processed once.
             if (_deviceConnectionsbyTcpPort.TryRemove(tcpPort, out var group))
             {
-                // The group is copied before the loop. Each wrapper is then removed from the main
-                // map, has its last-seen saved in the background and is closed. There is no reason
-                // check here, so the save always happens.
+                // The group is copied before the loop. Each wrapper that still holds its common
+                // port in the main map is then removed from it, has its last-seen saved in the
+                // background and is closed; a newer connection under that port, on another
+                // listener, stays. There is no reason check here, so the save always happens.
                 foreach (var wrapper in group.Values.ToArray())
                 {
-                    _deviceConnections.TryRemove(wrapper.CommonPort, out _);
+                    if (!_deviceConnections.TryRemove(new KeyValuePair<int, ConnectionWrapper>(wrapper.CommonPort, wrapper)))
+                        continue;
 
                     _ = SaveDeviceLastSeenAsync(wrapper);
 

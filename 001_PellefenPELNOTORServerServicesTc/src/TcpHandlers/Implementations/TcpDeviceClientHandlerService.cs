@@ -142,6 +142,8 @@ public class TcpDeviceClientHandlerService : ITcpClientHandlerService
             if (ex is TimeoutException or IOException)
             {
                 _logger.LogError(ex, "Client {Address} disconnected by operation timeout.", endPoint.Address);
+                client.Close();
+                client.Dispose();
             }
             else
             {

@@ -60,7 +60,16 @@ public class CreateDeviceCommand : BatchCommandWithResult<DeviceDto>
         }
         catch (Exception ex)
         {
-            await database.RollbackTransactionAsync();
+            // A rollback that fails as well, as on a lost connection, is only logged, so the
+            // waiter still gets the original failure.
+            try
+            {
+                await database.RollbackTransactionAsync();
+            }
+            catch (Exception rollbackEx)
+            {
+                logger.LogError(rollbackEx, "Failed to roll back the creation of device {Serial}", Device.SerialNumber);
+            }
             logger.LogError(ex, "Failed to create device {Serial}", Device.SerialNumber);
 
             // Failure is reported to the waiter rather than rethrown, so the batch loop keeps

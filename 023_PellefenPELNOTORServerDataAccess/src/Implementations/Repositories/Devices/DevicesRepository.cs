@@ -63,10 +63,9 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.Devi
         public async Task DeleteDevices(IEnumerable<Guid> devicesIds)
         {
             var ids = devicesIds?.ToList();
-            // A null or empty list deletes every device row, not none.
+            // A null or empty list deletes no device row.
             if (ids == null || ids.Count == 0)
             {
-                await _database.GetTable<DeviceDto>().DeleteAsync();
                 return;
             }
 
@@ -137,8 +136,7 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.Devi
         /// <inheritdoc />
         public async Task ResetDevicesStatistics(IEnumerable<Guid> devicesId)
         {
-            // Unlike DeleteDevices, an empty list is rejected here rather than applied to all
-            // rows.
+            // Unlike DeleteDevices, an empty list is rejected here rather than ignored.
             var ids = devicesId.ToList();
 
             if (ids.Count == 0)
