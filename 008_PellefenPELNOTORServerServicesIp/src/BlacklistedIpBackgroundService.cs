@@ -41,15 +41,15 @@ public class BlacklistedIpBackgroundService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        // The scope is disposed only after LoadCacheAsync has been awaited, so the resolved
-        // service and cache stay usable while records are read; it is disposed on failure too.
+        // The scope is disposed only when this method ends, after LoadCacheAsync has been awaited,
+        // so the resolved service and cache stay usable while records are read; a failure
+        // disposes it too.
         using var scope = serviceProvider.CreateScope();
         
         IBlacklistedIpService blacklistedIpService = scope.ServiceProvider.GetRequiredService<IBlacklistedIpService>();
         IBlacklistedIpCache cache = scope.ServiceProvider.GetRequiredService<IBlacklistedIpCache>();
         
         await LoadCacheAsync(blacklistedIpService, cache);
-        scope.Dispose();
 
         // A due time of zero runs the first cleanup right after the cache is loaded. ExecuteAsync
         // then returns without waiting on the timer, and the timer keeps firing until StopAsync

@@ -15,17 +15,20 @@ public class FilesTests
         var files = scope.Get<IFilesService>();
         var content = Encoding.UTF8.GetBytes("<DisplayMode Mask=\"0F\" Delay=\"5\" />");
 
+        async Task<byte[]> Download(Guid fileId)
+        {
+            await using var stream = await files.DownloadFile(fileId);
+            var copy = new MemoryStream();
+            await stream!.CopyToAsync(copy);
+            return copy.ToArray();
+        }
+
         var uploaded = await files.UploadFile(new MemoryStream(content), "mode.xml");
         var id = uploaded.Id!.Value;
         Assert.Equal(".xml", uploaded.Type);
         Assert.Contains(await files.GetFiles(await files.GetCount()), f => f.Id == id);
 
-        await using (var stream = await files.DownloadFile(id))
-        {
-            var copy = new MemoryStream();
-            await stream!.CopyToAsync(copy);
-            Assert.Equal(content, copy.ToArray());
-        }
+        Assert.Equal(content, await Download(id));
 
         // A stream that cannot seek, as a request body, is stored whole under its hash.
         var packed = new MemoryStream();
@@ -33,12 +36,7 @@ public class FilesTests
             zip.Write(content);
         packed.Position = 0;
         var unseekable = await files.UploadFile(new GZipStream(packed, CompressionMode.Decompress), "mode.xml");
-        await using (var stream = await files.DownloadFile(unseekable.Id!.Value))
-        {
-            var copy = new MemoryStream();
-            await stream!.CopyToAsync(copy);
-            Assert.Equal(content, copy.ToArray());
-        }
+        Assert.Equal(content, await Download(unseekable.Id!.Value));
         await files.DeleteFile(unseekable.Id!.Value);
 
         await File.WriteAllTextAsync(Path.Combine("FilesStorage", id.ToString()), "changed on disk");
