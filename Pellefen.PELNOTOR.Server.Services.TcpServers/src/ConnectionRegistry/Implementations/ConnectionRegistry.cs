@@ -29,7 +29,7 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.ConnectionRegistry.Implem
         /// port. RemoveAllConnectionsByTcpPort uses it to close one listener's devices without
         /// scanning the main map.
         /// </summary>
-        private readonly ConcurrentDictionary<int, ConcurrentDictionary<int, ConnectionWrapper>> _deviceConnectionsbyTcpPort
+        private readonly ConcurrentDictionary<int, ConcurrentDictionary<int, ConnectionWrapper>> _deviceConnectionsByTcpPort
             = new();
 
         private readonly ConcurrentDictionary<int, ConnectionWrapper> _softwareConnections
@@ -134,7 +134,7 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.ConnectionRegistry.Implem
                 SafeClose(old.Client);
             }
 
-            var inner = _deviceConnectionsbyTcpPort
+            var inner = _deviceConnectionsByTcpPort
                 .GetOrAdd(tcpPort, _ => new ConcurrentDictionary<int, ConnectionWrapper>());
 
             inner[commonPort] = wrapper;
@@ -168,7 +168,7 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.ConnectionRegistry.Implem
         {
             // Removing the whole group first means only one caller receives it, so each wrapper in
             // it is processed once.
-            if (_deviceConnectionsbyTcpPort.TryRemove(tcpPort, out var group))
+            if (_deviceConnectionsByTcpPort.TryRemove(tcpPort, out var group))
             {
                 // The group is copied before the loop. Each wrapper that still holds its common
                 // port in the main map is then removed from it, has its last-seen saved in the
@@ -193,7 +193,7 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.ConnectionRegistry.Implem
         /// </summary>
         private void RemoveFromTcpIndex(ConnectionWrapper wrapper)
         {
-            foreach (var entry in _deviceConnectionsbyTcpPort)
+            foreach (var entry in _deviceConnectionsByTcpPort)
             {
                 var group = entry.Value;
 
@@ -204,7 +204,7 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.ConnectionRegistry.Implem
 
                 if (group.IsEmpty)
                 {
-                    _deviceConnectionsbyTcpPort.TryRemove(entry.Key, out _);
+                    _deviceConnectionsByTcpPort.TryRemove(entry.Key, out _);
                 }
             }
         }
