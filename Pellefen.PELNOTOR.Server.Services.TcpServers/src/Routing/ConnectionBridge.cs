@@ -278,10 +278,10 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.Routing
             // exit but a write timeout, whose abandoned write may still be reading it.
             var buffer = ArrayPool<byte>.Shared.Rent(2048);
             // The server-side local port of the input socket, used only to tag log lines.
-            var localEndpoint = ((System.Net.IPEndPoint)input.Socket.LocalEndPoint!).Port;
+            var localPort = ((System.Net.IPEndPoint)input.Socket.LocalEndPoint!).Port;
             _logger.LogDebug("Starting CopyStream for {Side} on local port {Port}",
                 isDeviceSide ? "device" : "software",
-                localEndpoint);
+                localPort);
 
             try
             {
@@ -334,7 +334,7 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.Routing
                         commutationSession.AddSoftwareTraffic(totalTrafficBytes);
 
                     _logger.LogDebug("[{Endpoint}] Received {Bytes} bytes from {Side}",
-                        localEndpoint,
+                        localPort,
                         bytesRead,
                         isDeviceSide ? "device" : "software");
 
