@@ -13,9 +13,9 @@ public class TcpSoftwareClientHandlerService : ITcpClientHandlerService
     private IServiceScopeFactory _scopeFactory;
     private IConnectionRegistry _connectionRegistry;
 
-    public TcpSoftwareClientHandlerService(IServiceScopeFactory _scopeFactory, IConnectionRegistry connectionRegistry)
+    public TcpSoftwareClientHandlerService(IServiceScopeFactory scopeFactory, IConnectionRegistry connectionRegistry)
     {
-        this._scopeFactory = _scopeFactory;
+        this._scopeFactory = scopeFactory;
         this._connectionRegistry = connectionRegistry;
     }
 

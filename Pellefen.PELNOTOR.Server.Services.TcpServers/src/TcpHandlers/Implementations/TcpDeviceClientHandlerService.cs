@@ -79,7 +79,7 @@ public class TcpDeviceClientHandlerService : ITcpClientHandlerService
             // Get the local endpoint to determine which port this device connected to
             int serverPort = ((IPEndPoint)client.Client.LocalEndPoint).Port;
 
-            var connection = new TcpIpIncomingConnectionConfig()
+            var connectionConfig = new TcpIpIncomingConnectionConfig()
             {
                 Client = client,
                 ReadTimeoutMs = 10000,
@@ -88,7 +88,7 @@ public class TcpDeviceClientHandlerService : ITcpClientHandlerService
                 AutoManagedConnection = false
             };
 
-            var connectionManager = ConnectionsFactory.Create(connection);
+            var connectionManager = ConnectionsFactory.Create(connectionConfig);
 
             using var scope = _scopeFactory.CreateScope();
             var provider = scope.ServiceProvider;
