@@ -163,13 +163,7 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.DeviceConnectionMonitorin
             {
                 var socket = client.Client;
 
-                bool isAlive = await TrySendPingAsync(socket, port, ct);
-
-                if (!isAlive)
-                    return false;
-
-
-                return true;
+                return await TrySendPingAsync(socket, port, ct);
             }
             catch (SocketException)
             {
