@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using LinqToDB;
 using LinqToDB.Data;
 using Pellefen.PELNOTOR.Server.Data.Access.Infrastructure;
-using ILinqToDbDataOptions = LinqToDB.DataOptions;
 
 namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations;
 
@@ -18,7 +17,7 @@ public sealed class DataBaseAccess : IDataBaseAccess, IDisposable
     /// The lambda runs only on first use of Context, so constructing this class never touches the
     /// database.
     /// </summary>
-    public DataBaseAccess(ILinqToDbDataOptions options) => this._lazyContext = new( () => new(options) );
+    public DataBaseAccess(DataOptions options) => this._lazyContext = new( () => new(options) );
 
 
     private readonly Lazy<DataConnection> _lazyContext;
