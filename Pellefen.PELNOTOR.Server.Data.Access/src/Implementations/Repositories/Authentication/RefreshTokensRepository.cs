@@ -72,11 +72,11 @@ public class RefreshTokensRepository(IDataBaseAccess database) : IRefreshTokensR
     {
         // The affected-row count separates a missing id (0) from a duplicated id (more than 1).
         // Exactly one row returns without error.
-        var raw = await db.GetTable<RefreshTokenDto>()
+        var count = await db.GetTable<RefreshTokenDto>()
             .Where(record => record.Id == id)
             .DeleteAsync();
 
-        switch (raw)
+        switch (count)
         {
             case 0:
                 throw new ArgumentException($"Record with id={id} does not exists.", nameof(id));

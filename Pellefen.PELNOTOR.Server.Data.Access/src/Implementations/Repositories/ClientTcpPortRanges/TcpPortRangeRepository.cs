@@ -15,14 +15,14 @@ public class TcpPortRangeRepository(IDataBaseAccess db) : ITcpPortRangeRepositor
 
     public async Task<List<TcpPortRangeDto>> GetAllAsync()
     {
-        var db = _dataBase.GetTable<TcpPortRangeDto>().OrderBy(r => r.StartPort);
-        return await db.ToListAsync();
+        var ranges = _dataBase.GetTable<TcpPortRangeDto>().OrderBy(r => r.StartPort);
+        return await ranges.ToListAsync();
     }
 
     public async Task<int> GetRangesCountAsync()
     {
-        var db = _dataBase.GetTable<TcpPortRangeDto>();
-        return await db.CountAsync();
+        var ranges = _dataBase.GetTable<TcpPortRangeDto>();
+        return await ranges.CountAsync();
     }
     
     /// <summary>
@@ -31,8 +31,8 @@ public class TcpPortRangeRepository(IDataBaseAccess db) : ITcpPortRangeRepositor
     /// </summary>
     public async Task<TcpPortRangeDto?> FindByPortAsync(int port)
     {
-        var db = _dataBase.GetTable<TcpPortRangeDto>();
-        return await db
+        var ranges = _dataBase.GetTable<TcpPortRangeDto>();
+        return await ranges
             .Where(r => r.StartPort <= port && port <= r.EndPort)
             .FirstOrDefaultAsync();
     }
@@ -43,14 +43,14 @@ public class TcpPortRangeRepository(IDataBaseAccess db) : ITcpPortRangeRepositor
     /// </summary>
     public async Task UpdateRangeAsync(TcpPortRangeDto dto)
     {
-        var raw = await _dataBase
+        var count = await _dataBase
             .GetTable<TcpPortRangeDto>()
             .Where(r => r.Id == dto.Id)
             .Set(r => r.StartPort, dto.StartPort)
             .Set(r => r.EndPort, dto.EndPort)
             .UpdateAsync();
 
-        switch (raw)
+        switch (count)
         {
             case 0:
                 throw new ArgumentException($"Range with id={dto.Id} not found");
@@ -61,12 +61,12 @@ public class TcpPortRangeRepository(IDataBaseAccess db) : ITcpPortRangeRepositor
     
     public async Task DeleteRangeAsync(Guid id)
     {
-        var raw = await _dataBase
+        var count = await _dataBase
             .GetTable<TcpPortRangeDto>()
             .Where(r => r.Id == id)
             .DeleteAsync();
 
-        switch (raw)
+        switch (count)
         {
             case 0:
                 throw new ArgumentException($"Range with id={id} not found");
@@ -77,8 +77,8 @@ public class TcpPortRangeRepository(IDataBaseAccess db) : ITcpPortRangeRepositor
 
     public async Task<int> GetRangesCount()
     {
-        var db = _dataBase.GetTable<TcpPortRangeDto>();
-        return await db.CountAsync();
+        var ranges = _dataBase.GetTable<TcpPortRangeDto>();
+        return await ranges.CountAsync();
     }
 
     public async Task AddAsync(TcpPortRangeDto dto)
@@ -92,27 +92,27 @@ public class TcpPortRangeRepository(IDataBaseAccess db) : ITcpPortRangeRepositor
     /// </summary>
     public async Task<bool> HasIntersectionAsync(int startPort, int endPort, Guid? excludeId = null)
     {
-        var db = _dataBase
+        var ranges = _dataBase
             .GetTable<TcpPortRangeDto>()
             .Where(r => r.StartPort <= endPort && r.EndPort >= startPort);
         
         if (excludeId.HasValue)
         {
-            db = db.Where(r => r.Id != excludeId.Value);
+            ranges = ranges.Where(r => r.Id != excludeId.Value);
         }
 
-        return await db.AnyAsync();
+        return await ranges.AnyAsync();
     }
 
     public async Task<List<TcpPortRangeDto>> GetVisiblePortsRangesAsync(int limit, int offset)
     {
         // Ordering by StartPort before Skip and Take gives each page the same rows between calls.
-        var db = _dataBase
+        var ranges = _dataBase
             .GetTable<TcpPortRangeDto>()
             .OrderBy(r => r.StartPort)
             .Skip(offset)
             .Take(limit);
         
-        return await db.ToListAsync();
+        return await ranges.ToListAsync();
     }
 }

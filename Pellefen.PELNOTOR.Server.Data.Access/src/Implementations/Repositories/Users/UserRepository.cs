@@ -20,13 +20,13 @@ public sealed class UserRepository : IUserRepository
     /// </summary>
     public async Task<IEnumerable<UserDto>> GetUsers( int limit = 10, int offset = 0, Guid? excludeUserId = null )
     {
-        var db = _database.GetTable<UserDto>().AsQueryable();
+        var users = _database.GetTable<UserDto>().AsQueryable();
 
         // The exclusion filter is added before Skip/Take so that offset and limit count only the
         // remaining users.
-        if( excludeUserId != null ) db = db.Where(record => record.Id != excludeUserId.Value);
+        if( excludeUserId != null ) users = users.Where(record => record.Id != excludeUserId.Value);
 
-        return await db.Skip(offset)
+        return await users.Skip(offset)
             .Take(limit)
             .ToListAsync();
     }
