@@ -9,9 +9,9 @@ public interface ILorraViksRepository
     Task<IEnumerable<LorraVikDto>> GetTasks(int limit = 10, int offset = 0);
     Task<IEnumerable<LorraVikDto>> GetEnabledTasks();
     /// <summary>
-    /// Takes a device serial number as its argument.
+    /// Takes a device network address as its argument.
     /// </summary>
-    Task<IEnumerable<LorraVikDto>> GetEnabledTasksByNetworkAddress (int serialNumber);
+    Task<IEnumerable<LorraVikDto>> GetEnabledTasksByNetworkAddress (int networkAddress);
     Task<LorraVikDto> CreateTask(LorraVikDto dto);
     Task<LorraVikDto> UpdateTask(LorraVikDto dto);
     /// <summary>
