@@ -19,9 +19,7 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.IpBl
 
         public async Task<int> GetCount()
         {
-            var result = await _database.GetTable<BlacklistedIpRecordDto>().CountAsync();
-
-            return result;
+            return await _database.GetTable<BlacklistedIpRecordDto>().CountAsync();
         }
 
         /// <summary>
@@ -30,27 +28,21 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.IpBl
         /// </summary>
         public async Task<int> GetBannedCount(int attemptsCount)
         {
-            var result = await _database.GetTable<BlacklistedIpRecordDto>()
+            return await _database.GetTable<BlacklistedIpRecordDto>()
                 .Where(p => p.FailureAttempts >= attemptsCount).CountAsync();
-
-            return result;
         }
 
         public async Task<BlacklistedIpRecordDto> AddIpToBlacklist(BlacklistedIpRecordDto dto)
         {
-            var result = await _database.GetTable<BlacklistedIpRecordDto>().InsertWithOutputAsync(dto);
-
-            return result;
+            return await _database.GetTable<BlacklistedIpRecordDto>().InsertWithOutputAsync(dto);
         }
 
         public async Task<IEnumerable<BlacklistedIpRecordDto>> GetBlacklistedIps(int limit = 10, int offset = 0)
         {
-            var result = await _database.GetTable<BlacklistedIpRecordDto>()
+            return await _database.GetTable<BlacklistedIpRecordDto>()
                 .Skip(offset)
                 .Take(limit)
                 .ToListAsync();
-
-            return result;
         }
 
         /// <summary>
@@ -58,13 +50,11 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.IpBl
         /// </summary>
         public async Task<IEnumerable<BlacklistedIpRecordDto>> GetBannedIps(int attemptsCount, int limit = 10, int offset = 0)
         {
-            var result = await _database.GetTable<BlacklistedIpRecordDto>()
+            return await _database.GetTable<BlacklistedIpRecordDto>()
                 .Where(r => r.FailureAttempts >= attemptsCount)
                 .Skip(offset)
                 .Take(limit)
                 .ToListAsync();
-
-            return result;
         }
 
         /// <summary>
@@ -73,18 +63,14 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.IpBl
         /// </summary>
         public async Task<BlacklistedIpRecordDto> GetBlacklistedIp(string address)
         {
-            var result = await _database.GetTable<BlacklistedIpRecordDto>()
+            return await _database.GetTable<BlacklistedIpRecordDto>()
                 .SingleOrDefaultAsync(record => record.Address == address);
-
-            return result;
         }
 
         public async Task<BlacklistedIpRecordDto> GetBlacklistedIp(Guid id)
         {
-            var result = await _database.GetTable<BlacklistedIpRecordDto>()
+            return await _database.GetTable<BlacklistedIpRecordDto>()
                 .SingleOrDefaultAsync(record => record.Id == id);
-
-            return result;
         }
 
         /// <summary>
@@ -139,9 +125,7 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.IpBl
 
         public async Task<IEnumerable<BlacklistedIpRecordDto>> GetAllBlacklistedIps()
         {
-            var result = await _database.GetTable<BlacklistedIpRecordDto>().ToListAsync();
-
-            return result;
+            return await _database.GetTable<BlacklistedIpRecordDto>().ToListAsync();
         }
     }
 }

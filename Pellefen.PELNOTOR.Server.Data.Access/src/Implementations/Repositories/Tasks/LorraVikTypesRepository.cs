@@ -18,9 +18,7 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.Task
 
         public async Task<int> GetCount()
         {
-            var result = await _database.GetTable<LorraVikTypeDto>().CountAsync();
-
-            return result;
+            return await _database.GetTable<LorraVikTypeDto>().CountAsync();
         }
 
         /// <summary>
@@ -28,17 +26,13 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.Task
         /// </summary>
         public async Task<LorraVikTypeDto> GetTaskType(Guid id)
         {
-            var result = await _database.GetTable<LorraVikTypeDto>()
+            return await _database.GetTable<LorraVikTypeDto>()
                 .SingleOrDefaultAsync(record => record.Id == id);
-
-            return result;
         }
 
         public async Task<IEnumerable<LorraVikTypeDto>> GetTaskTypes()
         {
-            var result = await _database.GetTable<LorraVikTypeDto>().ToListAsync();
-
-            return result;
+            return await _database.GetTable<LorraVikTypeDto>().ToListAsync();
         }
 
         /// <summary>
@@ -46,10 +40,8 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.Task
         /// </summary>
         public async Task<LorraVikTypeDto> CreateTaskType(LorraVikTypeDto dto)
         {
-            var result = await _database.GetTable<LorraVikTypeDto>()
+            return await _database.GetTable<LorraVikTypeDto>()
                 .InsertWithOutputAsync(dto);
-
-            return result;
         }
     }
 }

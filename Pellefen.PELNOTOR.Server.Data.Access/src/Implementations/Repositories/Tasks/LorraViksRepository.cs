@@ -19,11 +19,9 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.Task
 
         public async Task<int> GetCount()
         {
-            var result = await _database.GetTable<LorraVikDto>()
+            return await _database.GetTable<LorraVikDto>()
                 .Where(record => !record.IsDeleted)
                 .CountAsync();
-
-            return result;
         }
 
         /// <summary>
@@ -32,10 +30,8 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.Task
         /// </summary>
         public async Task<LorraVikDto> GetTask(Guid id)
         {
-            var result = await _database.GetTable<LorraVikDto>()
+            return await _database.GetTable<LorraVikDto>()
                 .SingleOrDefaultAsync(record => record.Id == id);
-
-            return result;
         }
 
         /// <summary>
@@ -44,22 +40,18 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.Task
         /// </summary>
         public async Task<IEnumerable<LorraVikDto>> GetTasks(int limit = 10, int offset = 0)
         {
-            var result = await _database.GetTable<LorraVikDto>()
+            return await _database.GetTable<LorraVikDto>()
                 .Where(record => !record.IsDeleted)
                 .Skip(offset)
                 .Take(limit)
                 .ToListAsync();
-
-            return result;
         }
 
         public async Task<IEnumerable<LorraVikDto>> GetEnabledTasks()
         {
-            var result = await _database.GetTable<LorraVikDto>()
+            return await _database.GetTable<LorraVikDto>()
                 .Where(record => record.IsEnabled && !record.IsDeleted)
                 .ToListAsync();
-
-            return result;
         }
 
         /// <summary>
@@ -75,10 +67,8 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.Task
 
         public async Task<LorraVikDto> CreateTask(LorraVikDto dto)
         {
-            var result = await _database.GetTable<LorraVikDto>()
+            return await _database.GetTable<LorraVikDto>()
                 .InsertWithOutputAsync(dto);
-
-            return result;
         }
 
         /// <summary>
@@ -130,9 +120,7 @@ namespace Pellefen.PELNOTOR.Server.Data.Access.Implementations.Repositories.Task
                 throw new Exception("More than one raw is affected. Database integrity violation.");
             }
 
-            var result = await GetTask(id);
-
-            return result;
+            return await GetTask(id);
         }
 
         /// <summary>
