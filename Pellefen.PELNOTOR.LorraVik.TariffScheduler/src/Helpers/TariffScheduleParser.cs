@@ -153,9 +153,9 @@ public class TariffScheduleParser
         DlmsTariffDate date = new DlmsTariffDate
         {
             Year = 255,
-            Month = 255,
-            DayOfWeek = 255,
-            DayOfMonth = 255
+            Month = (int)TariffMonth.Any,
+            DayOfWeek = (int)TariffDayOfWeek.Any,
+            DayOfMonth = (int)TariffDayOfMonth.Any
         };
 
         // An element with no attributes counts as absent; one with only some attributes throws on
@@ -182,7 +182,7 @@ public class TariffScheduleParser
         date.Month = dateTime.Month;
         // .NET numbers Sunday as 0; this maps it to 7 so the week runs Monday=1 through Sunday=7,
         // matching TariffDayOfWeek. For example, Sunday becomes 7 and Monday stays 1.
-        date.DayOfWeek = dateTime.DayOfWeek == System.DayOfWeek.Sunday ? 7 : (int)dateTime.DayOfWeek;
+        date.DayOfWeek = dateTime.DayOfWeek == System.DayOfWeek.Sunday ? (int)TariffDayOfWeek.Sunday : (int)dateTime.DayOfWeek;
         date.DayOfMonth = dateTime.Day;
 
         return date;

@@ -42,6 +42,6 @@ public class WriteAggregateSeasonsStage
         await ParameterAccessFactory
             .GetParameterAccess(device.ParameterAccessConfig, spec)
             .AsByteArray()
-            .WriteAsync(payload.ToArray());
+            .WriteAsync(payload);
     }
 }

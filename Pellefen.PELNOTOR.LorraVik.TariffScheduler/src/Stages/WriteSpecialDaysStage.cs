@@ -12,17 +12,17 @@ public class WriteSpecialDaysStage
     /// Limit counts special days, not bytes: up to 32 entries pass, 33 throws. An empty array
     /// writes an empty payload.
     /// </summary>
-    public async Task Execute(ConnectedDevice device, params DlmsSpecialDay[] payload)
+    public async Task Execute(ConnectedDevice device, params DlmsSpecialDay[] specialDays)
     {
-        if (payload.Length > 32)
+        if (specialDays.Length > 32)
         {
             throw new ArgumentOutOfRangeException("Payload length must be less than 32 bytes");
         }
 
         // Each day's bytes are appended in array order, so the device sees days in the order
         // given.
-        var rawPayload = payload
-            .SelectMany(p => p.ToPayloadArray())
+        var rawPayload = specialDays
+            .SelectMany(d => d.ToPayloadArray())
             .ToArray();
 
         ParameterSpecification spec = device.Specification.GetRequiredParameter("tariff-special-days");
@@ -30,6 +30,6 @@ public class WriteSpecialDaysStage
         await ParameterAccessFactory
             .GetParameterAccess(device.ParameterAccessConfig, spec)
             .AsByteArray()
-            .WriteAsync(rawPayload.ToArray());
+            .WriteAsync(rawPayload);
     }
 }

@@ -33,7 +33,7 @@ public class WriteTariffTimeZonesStage
 
         // Shifts each tariff number up by one in the payload, e.g. 0 becomes 1, on copies, so the
         // caller's objects stay as they are and running the stage again sends the same bytes.
-        payload.AddRange(_timeZones.SelectMany(t => new DlmsTimeZone { Hour = t.Hour, Minute = t.Minute, Tariff = t.Tariff + 1 }.ToPayloadArray()).ToArray());
+        payload.AddRange(_timeZones.SelectMany(t => new DlmsTimeZone { Hour = t.Hour, Minute = t.Minute, Tariff = t.Tariff + 1 }.ToPayloadArray()));
         
         ParameterSpecification spec = device.Specification.GetRequiredParameter("tariff-time-zones-write");
 

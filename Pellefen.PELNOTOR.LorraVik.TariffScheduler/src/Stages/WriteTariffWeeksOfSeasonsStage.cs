@@ -38,6 +38,6 @@ public class WriteTariffWeeksOfSeasonsStage
         await ParameterAccessFactory
             .GetParameterAccess(device.ParameterAccessConfig, spec)
             .AsByteArray()
-            .WriteAsync(payload.ToArray());
+            .WriteAsync(payload);
     }
 }
