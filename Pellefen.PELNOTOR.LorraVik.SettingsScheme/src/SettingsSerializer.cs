@@ -25,7 +25,7 @@ public static class SettingsSerializer
     private static PropertyCollection BuildPropertyCollection(object value)
     {
         var propertyInfos = value.GetType().GetProperties();
-        var dd = new PropertyCollection
+        var propertyCollection = new PropertyCollection
         {
             Properties = new Dictionary<string, PropertyData>()
         };
@@ -69,10 +69,10 @@ public static class SettingsSerializer
                 AvailableValues = availableValues
             };
 
-            dd.Properties.Add(propertyNameJsonFormat, prop);
+            propertyCollection.Properties.Add(propertyNameJsonFormat, prop);
         }
 
-        return dd;
+        return propertyCollection;
     }
 
     private static int? GetMaxLength(Type type)
@@ -82,14 +82,14 @@ public static class SettingsSerializer
         // are unwrapped first.
         return Type.GetTypeCode(Nullable.GetUnderlyingType(type) ?? type) switch
         {
-            TypeCode.Byte => ((byte)0xff).ToString().Length,
-            TypeCode.SByte => ((sbyte)-0x80).ToString().Length,
-            TypeCode.Int16 => ((short)-0x8000).ToString().Length,
-            TypeCode.UInt16 => ((ushort)0xffff).ToString().Length,
-            TypeCode.Int32 => ((int)-0x80000000).ToString().Length,
-            TypeCode.UInt32 => ((uint)0xffffffff).ToString().Length,
-            TypeCode.Int64 => ((long)-0x80000000 << 0x20).ToString().Length,
-            TypeCode.UInt64 => ((ulong)0xffffffffffffffff).ToString().Length,
+            TypeCode.Byte => byte.MaxValue.ToString().Length,
+            TypeCode.SByte => sbyte.MinValue.ToString().Length,
+            TypeCode.Int16 => short.MinValue.ToString().Length,
+            TypeCode.UInt16 => ushort.MaxValue.ToString().Length,
+            TypeCode.Int32 => int.MinValue.ToString().Length,
+            TypeCode.UInt32 => uint.MaxValue.ToString().Length,
+            TypeCode.Int64 => long.MinValue.ToString().Length,
+            TypeCode.UInt64 => ulong.MaxValue.ToString().Length,
             TypeCode.Single => float.MinValue.ToString("R").Length,
             TypeCode.Double => double.MinValue.ToString("R").Length,
             TypeCode.Decimal => decimal.MinValue.ToString("R").Length,
@@ -170,14 +170,14 @@ public static class SettingsSerializer
         if (property.PropertyType.IsEnum)
         {
             var values = property.PropertyType.GetEnumValues();
-            var num = 0;
-            var objArray = new object[values.Length];
-            foreach (var obj in values)
+            var index = 0;
+            var availableValues = new object[values.Length];
+            foreach (var enumValue in values)
             {
-                objArray[num] = obj;
-                ++num;
+                availableValues[index] = enumValue;
+                ++index;
             }
-            return objArray;
+            return availableValues;
         }
 
         return null;

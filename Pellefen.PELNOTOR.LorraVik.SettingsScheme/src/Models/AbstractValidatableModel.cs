@@ -12,10 +12,10 @@ public abstract class AbstractValidatableModel : ICommonSettings
     /// </summary>
     public virtual List<ValidationErrorMessage>? Validate()
     {
-        var vc = new ValidationContext(this);
+        var validationContext = new ValidationContext(this);
         var results = new List<ValidationResult>();
 
-        _ = Validator.TryValidateObject(this, vc, results, true);
+        _ = Validator.TryValidateObject(this, validationContext, results, true);
 
         var errors = new List<ValidationErrorMessage>();
 
