@@ -152,7 +152,7 @@ namespace Pellefen.PELNOTOR.LorraVik.Executor
         /// <param name="networkAddress">Сетевой адрес устройства</param>
         /// <returns>Идентифицированное устройство</returns>
         /// <exception cref="InvalidOperationException">Выбрасывается, когда не удалось найти необходимые спецификации</exception>
-        private async Task<ConnectedDevice> IdentityDevice(IThreadSafeConnection connection, int networkAddress)
+        private async Task<ConnectedDevice> IdentifyDevice(IThreadSafeConnection connection, int networkAddress)
         {
             // The firmware layout is read through the "default" specification, because the
             // device's real specification is unknown until its product code is read.
@@ -228,28 +228,28 @@ namespace Pellefen.PELNOTOR.LorraVik.Executor
 
                     // All addresses are queried at once over the shared connection. A failure on
                     // one address is logged and turned into null, so it does not stop the others.
-                    var searchTask = networkAddresses.Select(async address =>
+                    var searchTasks = networkAddresses.Select(async address =>
                     {
                         try
                         {
-                            var device = await IdentityDevice(connection, address);
+                            var device = await IdentifyDevice(connection, address);
                             _logger.LogInformation("{ConnectionKey} Device detected NA: {NetworkAddress} ", connectionKey, device.NetworkAddress);
                             _logger.LogInformation("NA: {NetworkAddress} Firmware: {FirmwareInfo}", device.NetworkAddress, device.FirmwareInfo);
                             _logger.LogInformation("NA: {NetworkAddress} GSM ICCID: {Iccid}", device.NetworkAddress, device.GsmInfo.Iccid);
                             return device;
                         }
-                        catch (Exception agEx)
+                        catch (Exception ex)
                         {
-                            _logger.LogError("NA: {NetworkAddress} Device could not be identified - {Message}", address, agEx.Message + agEx.InnerException?.Message);
+                            _logger.LogError("NA: {NetworkAddress} Device could not be identified - {Message}", address, ex.Message + ex.InnerException?.Message);
                             return null;
                         }
                     });
 
-                    var factoryDevices = await Task.WhenAll(searchTask);
+                    var identifiedDevices = await Task.WhenAll(searchTasks);
 
                     // A retry happens only when every address failed. If at least one succeeds,
                     // the result is returned with its nulls still in place.
-                    if (factoryDevices is null || factoryDevices.All(d => d is null))
+                    if (identifiedDevices is null || identifiedDevices.All(d => d is null))
                     {
                         if (attempt < maxAttempts)
                         {
@@ -266,7 +266,7 @@ namespace Pellefen.PELNOTOR.LorraVik.Executor
 
                     // The returned array lines up with networkAddresses, and failed positions hold
                     // null.
-                    return factoryDevices;
+                    return identifiedDevices;
                 }
                 catch (Exception ex)
                 {

@@ -51,9 +51,9 @@ public class LorraViksExecutor : ILorraViksExecutor
         
         // Every entry returned carries the Id of a model in tasks, so the First lookup below
         // always finds a match.
-        var getTasks = LoadTasksImplementations(device.Model, tasks);
+        var loadedTasks = LoadTasksImplementations(device.Model, tasks);
 
-        foreach (var task in getTasks)
+        foreach (var task in loadedTasks)
         {
             var taskModel = tasks.First(t => t.Id == task.id);
             // The list is ordered newest first, so FirstOrDefault picks the latest stored result
