@@ -41,9 +41,7 @@ namespace Pellefen.PELNOTOR.LorraVik.EventLogSetPoint.Voltage.Data
 
         public byte[] ToByteArray(SetPointVoltage value)
         {
-            var bytes = BitConverter.GetBytes(value.PackedValue);
-
-            return bytes;
+            return BitConverter.GetBytes(value.PackedValue);
         }
 
         public int GetDataTypeSize()
