@@ -10,14 +10,13 @@ public class SetPointFrequencyConverter : IConverter<SetPointFrequency>
     /// </summary>
     public SetPointFrequency ToValue(byte[] data)
     {
-        var val = BitConverter.ToUInt64(data);
-        return new SetPointFrequency { PackedValue = val };
+        var packedValue = BitConverter.ToUInt64(data);
+        return new SetPointFrequency { PackedValue = packedValue };
     }
 
     public byte[] ToByteArray(SetPointFrequency value)
     {
-        var val = value.PackedValue;
-        return BitConverter.GetBytes(val);
+        return BitConverter.GetBytes(value.PackedValue);
     }
 
     public int GetDataTypeSize()
