@@ -44,7 +44,7 @@ public class DisplayModeTask3F : ILorraVik<DisplayModeTask3FSettings>
     }
     #endregion ICommonDescriptor
 
-    #region LorraVikBase
+    #region ILorraVik
     /// <summary>
     /// Any exception, including a failed unlock, a missing parameter or bad XML, is turned into an
     /// error result rather than thrown.
@@ -53,9 +53,9 @@ public class DisplayModeTask3F : ILorraVik<DisplayModeTask3FSettings>
     {
         try
         {
-            // Only devices reporting product code 0x35 are accepted; any other model gets an error
+            // Only devices reporting product code 53 are accepted; any other model gets an error
             // result before anything is written.
-            if (device.FirmwareInfo.ProductCode != 0x35)
+            if (device.FirmwareInfo.ProductCode != 53)
             {
                 return LorraVikResult.Error("The product version does not match this task.");
             }
@@ -103,5 +103,5 @@ public class DisplayModeTask3F : ILorraVik<DisplayModeTask3FSettings>
             return LorraVikResult.Error($"Execute failed: {ex.Message} {ex.InnerException?.Message ?? string.Empty}");
         }
     }    
-    #endregion LorraVikBase
+    #endregion ILorraVik
 }
