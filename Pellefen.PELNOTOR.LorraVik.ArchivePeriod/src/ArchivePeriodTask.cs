@@ -70,8 +70,8 @@ namespace Pellefen.PELNOTOR.LorraVik.ArchivePeriod
 
                 // Unlocking must come first: a locked device is expected to reject the write, and
                 // any unlock failure skips the write and is reported through the catch below.
-                var option = device.Specification.GetRequiredParameter("archive-period");
-                var access = ParameterAccessFactory.GetParameterAccess(device.ParameterAccessConfig, option);
+                var parameter = device.Specification.GetRequiredParameter("archive-period");
+                var access = ParameterAccessFactory.GetParameterAccess(device.ParameterAccessConfig, parameter);
                 // Period is a byte, so the written value always lies in 0..255; no further range
                 // check is made here.
                 await access.AsNumeric().WriteAsync(Settings.Period);
