@@ -6,13 +6,13 @@ namespace Pellefen.PELNOTOR.Server.Services.Devices.Converters;
 
 public class FirmwareConverter : IConverter<FirmwareInformation>
 {
-	private static void ValidateObject(object obj)
+	private static void ValidateObject(object instance)
 	{
-		var context = new ValidationContext(obj);
+		var context = new ValidationContext(instance);
 		var results = new List<ValidationResult>();
 		// Validation runs over all properties, so a decoded record that breaks any annotation is
 		// rejected rather than returned.
-		if (!Validator.TryValidateObject(obj, context, results, validateAllProperties: true))
+		if (!Validator.TryValidateObject(instance, context, results, validateAllProperties: true))
 		{
 			throw new ValidationException(string.Join("; ", results));
 		}

@@ -8,13 +8,13 @@ public static class TrafficExtension
     /// Converts bytes to kilobytes in place and returns the same instance; the result is truncated
     /// to a whole number, e.g. 1536 gives 2.
     /// </summary>
-    public static DeviceModel WithTrafficInKilobytes(this DeviceModel d)
+    public static DeviceModel WithTrafficInKilobytes(this DeviceModel device)
     {
-        if (d.TrafficBytes > 0)
+        if (device.TrafficBytes > 0)
         {
-            d.TrafficBytes = (long)Math.Round(d.TrafficBytes / 1024.0, 2);
+            device.TrafficBytes = (long)Math.Round(device.TrafficBytes / 1024.0, 2);
         }
 
-        return d;
+        return device;
     }
 }

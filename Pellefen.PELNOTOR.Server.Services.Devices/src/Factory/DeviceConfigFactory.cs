@@ -12,12 +12,10 @@ public static class DeviceConfigFactory
     public static IParameterAccessConfig CreateParameterAccessConfig(IThreadSafeConnection connection, int address,
         string protocol)
     {
-        var config = new ParameterAccessConfigBuilder()
+        return new ParameterAccessConfigBuilder()
             .WithConnection(connection)
             .UsingProtocol(protocol)
             .ForDeviceAddress(address.ToString())
             .Build();
-
-        return config;
     }
 }

@@ -73,10 +73,8 @@ public class DeviceSpecificationsService: IDeviceSpecificationsService
                 modulesNames = [..modulesNames.Union(specification.Modules)];
         }
         
-        var modules = modulesNames
+        Modules = modulesNames
             .Select(moduleName => specificationsContainer.GetModule(moduleName))
             .ToList();
-        
-        Modules = modules;
     }
 }

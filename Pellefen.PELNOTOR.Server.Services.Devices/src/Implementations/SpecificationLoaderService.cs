@@ -23,9 +23,9 @@ public class SpecificationLoaderService : BackgroundService
         // The scope lets a scoped IDeviceSpecificationsService be resolved from a singleton hosted
         // service.
         using var scope = _serviceProvider.CreateScope();
-        var spec = scope.ServiceProvider.GetRequiredService<IDeviceSpecificationsService>();
+        var specificationsService = scope.ServiceProvider.GetRequiredService<IDeviceSpecificationsService>();
         
-        await spec.LoadSpecificationsAsync(_specificationsPath);
-        await spec.LoadIccidsAsync();
+        await specificationsService.LoadSpecificationsAsync(_specificationsPath);
+        await specificationsService.LoadIccidsAsync();
     }
 }
