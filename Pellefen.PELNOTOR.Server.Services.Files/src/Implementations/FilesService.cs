@@ -55,7 +55,7 @@ public class FilesService : IFilesService
 
         // The GUID is both the record id and the name of the file on disk, so disk and database
         // stay linked by it.
-        Guid rndGuid = Guid.NewGuid();
+        Guid fileId = Guid.NewGuid();
         
 
         var model = new TaskFile() {Name = fileName, Type = Path.GetExtension(fileName)};
@@ -77,11 +77,11 @@ public class FilesService : IFilesService
 
             string hash = await FileHashHelper.CalculateFileHashAsync(stream);
 
-            await fileStreamProvider.WriteAsync($"{rndGuid}", stream);
+            await fileStreamProvider.WriteAsync($"{fileId}", stream);
 
             model.CreateAt = DateTime.Now;
         
-            FileDto dto = model.ToDto(rndGuid);
+            FileDto dto = model.ToDto(fileId);
             dto.Hash = hash;
         
             await _filesRepository.SaveFile(dto);    
@@ -99,7 +99,7 @@ public class FilesService : IFilesService
 
             _logger.LogWarning("Не удалось загрузить файл.");
 
-            fileStreamProvider.DeleteFile($"{rndGuid}");
+            fileStreamProvider.DeleteFile($"{fileId}");
 
             throw;
         }
