@@ -148,7 +148,7 @@ public class TcpPortRangeService : ITcpPortRangeService
     /// Paging defaults to ten records from the start; the mapping is lazy and runs when the caller
     /// enumerates.
     /// </summary>
-    public async Task<IEnumerable<TcpPortRange>> GetVisibleRangesAsynck(int limit = 10, int offset = 0){
+    public async Task<IEnumerable<TcpPortRange>> GetVisibleRangesAsync(int limit = 10, int offset = 0){
         var result = await _tcpPortRepository.GetVisiblePortsRangesAsync( limit, offset);
         
         return result.Select(@record => @record.ToEntity());

@@ -10,7 +10,7 @@ public interface ITcpPortRangeService
 {
     Task<List<TcpPortRange>> GetAllRangesSortedAsync();
     Task<int> GetRangesCountAsync();
-    Task<IEnumerable<TcpPortRange>> GetVisibleRangesAsynck(int limit = 10, int offset = 0);
+    Task<IEnumerable<TcpPortRange>> GetVisibleRangesAsync(int limit = 10, int offset = 0);
     Task<TcpPortRange?> FindRangeContainingPortAsync(int port);
     /// <summary>
     /// Yields null when no range starts above current's end port.
