@@ -60,7 +60,7 @@ namespace Pellefen.PELNOTOR.Server.Services.Authentication.Implementations
             // Enum.GetName returns null when GroupId matches no UserRoles value, so the role claim
             // depends on every user's GroupId mapping to a defined role.
             var role = Enum.GetName(typeof(UserRoles), user.GroupId);
-            var authentificationClaims = new List<Claim>
+            var authenticationClaims = new List<Claim>
             {
                 new Claim("userId", user.Id.ToString()),
                 new Claim("login", user.Login),
@@ -72,17 +72,15 @@ namespace Pellefen.PELNOTOR.Server.Services.Authentication.Implementations
             // ValidateToken's zero clock skew rejects it from then on.
             var accessTokenLifetime = _authSettings.Value?.AccessTokenLifetime ?? throw new ArgumentException("Invalid JWT access token lifetime");
 
-            var token = new JwtSecurityToken(
+            return new JwtSecurityToken(
                 _authSettings.Value.TokenValidIssuer,
                 _authSettings.Value.TokenValidAudience,
                 expires: DateTime.Now.Add(TimeSpan.FromMinutes(accessTokenLifetime)),
-                claims: authentificationClaims,
+                claims: authenticationClaims,
                 notBefore: DateTime.Now,
                 signingCredentials: new SigningCredentials(
                     new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwtKey)),
                     SecurityAlgorithms.HmacSha256));
-
-            return token;
         }
         /// <summary>
         /// Stores a refresh record linked to accessTokenId and returns the record's own Id as text.
