@@ -15,7 +15,7 @@ public static class UserHelper
     /// </summary>
     public static User ToEntity(this UserDto dto)
     {
-        var res = new User
+        return new User
         {
             Id = dto.Id,
             GroupId = (UserRoles)dto.GroupId,
@@ -23,8 +23,6 @@ public static class UserHelper
             Password = dto.Password,
             Login = dto.Login
         };
-        return res;
-
     }
     /// <summary>
     /// Reads model.Id.Value, so the model must carry an Id or the call throws.

@@ -73,11 +73,11 @@ public class UserManagementService : IUserManagementService
     }
     public async Task<IEnumerable<User>> GetUsers(int limit, int offset, Guid? excludeUserId = null)
     {
-        var dto = await _usersRepository.GetUsers(limit, offset, excludeUserId);
+        var records = await _usersRepository.GetUsers(limit, offset, excludeUserId);
 
         // Select is deferred, so ToEntity and the Password blanking run when the caller enumerates
         // the result, and again on each enumeration.
-        return dto.Select(record =>
+        return records.Select(record =>
         {
             var user = record.ToEntity();
             user.Password = null;
