@@ -53,9 +53,9 @@ public class DisplayModeTask3F : ILorraVik<DisplayModeTask3FSettings>
     {
         try
         {
-            // Only devices reporting product code 53 are accepted; any other model gets an error
+            // Only devices reporting product code 0x35 are accepted; any other model gets an error
             // result before anything is written.
-            if (device.FirmwareInfo.ProductCode != 53)
+            if (device.FirmwareInfo.ProductCode != 0x35)
             {
                 return LorraVikResult.Error("The product version does not match this task.");
             }
