@@ -321,8 +321,8 @@ namespace Pellefen.PELNOTOR.Server.Services.TcpServers.Routing
                         return isDeviceSide ? StopReason.DeviceDisconnected : StopReason.SoftwareDisconnected;
                     }
                     
-                    // Each read counts as one packet. With the TrafficCalculator shown in this
-                    // document, a 1000-byte read adds 1000 + 50 = 1050 bytes to this side's
+                    // Each read counts as one packet. With TrafficCalculator's 50-byte overhead,
+                    // a 1000-byte read adds 1000 + 50 = 1050 bytes to this side's
                     // counter.
                     long totalTrafficBytes = _trafficCalculator.CalculateTotalTraffic(bytesRead);
 
