@@ -12,7 +12,7 @@ public static class LorraViksHelper
     /// </summary>
     public static TaskModel ToEntity(this LorraVikDto dto)
     {
-        TaskModel entity = new()
+        return new TaskModel()
         {
             Id = dto.Id,
             DevicesHandled = dto.DevicesHandled,
@@ -22,13 +22,11 @@ public static class LorraViksHelper
             TypeId = dto.TypeId,
             Settings = JsonDocument.Parse(dto.Settings)
         };
-
-        return entity;
     }
 
     public static LorraVikDto ToDto(this TaskModel model)
     {
-        LorraVikDto dto = new()
+        return new LorraVikDto()
         {
             Id = model.Id!.Value,
             DevicesHandled = model.DevicesHandled,
@@ -38,8 +36,6 @@ public static class LorraViksHelper
             TypeId = model.TypeId,
             Settings = model.Settings?.RootElement.ToString()!,
         };
-
-        return dto;
     }
 
     /// <summary>
@@ -47,7 +43,7 @@ public static class LorraViksHelper
     /// </summary>
     public static LorraVikDto ToDto(this TaskModel model, Guid id)
     {
-        LorraVikDto dto = new()
+        return new LorraVikDto()
         {
             Id = id,
             DevicesHandled = model.DevicesHandled,
@@ -57,7 +53,5 @@ public static class LorraViksHelper
             TypeId = model.TypeId,
             Settings = model.Settings?.RootElement.ToString()!,
         };
-
-        return dto;
     }
 }

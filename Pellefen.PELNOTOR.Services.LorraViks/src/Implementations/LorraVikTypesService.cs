@@ -118,9 +118,9 @@ public class LorraVikTypesService : ILorraVikTypesService
         // The implementation check comes before the record is written, so an unknown id leaves no
         // stored row behind.
         var tasks = provider.GetTaskTypes();
-        var lorraViks = tasks.SingleOrDefault(p => p.TypeId == id);
+        var lorraVikImplementation = tasks.SingleOrDefault(p => p.TypeId == id);
 
-        if (lorraViks == null)
+        if (lorraVikImplementation == null)
             throw new ArgumentException($"Task with id = {id} not found", nameof(id));
 
         var lorraVikTypeDto = await repository.CreateTaskType(taskTypeDto);

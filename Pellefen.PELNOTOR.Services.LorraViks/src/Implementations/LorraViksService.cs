@@ -112,10 +112,7 @@ public class LorraViksService : ILorraViksService
         var dto = model.ToDto();
 
         // Settings are not parsed on the updated result, unlike CreateTask.
-        var result = (await _tasksRepository.UpdateTask(dto)).ToEntity();
-
-        return result;
-
+        return (await _tasksRepository.UpdateTask(dto)).ToEntity();
     }
 
     public async Task<TaskModel> ChangeState(Guid id, bool state)
