@@ -61,11 +61,10 @@ public class BlacklistedIpBackgroundService : BackgroundService
     {
         logger.LogInformation("Loading ip blacklist cache...");
 
-        IBlacklistedIpService svc = blacklistedIpService;
         // The total count is used as the page size so that one call returns every record. For
         // example, 120 stored rows give GetBlacklistedAddresses(120, 0).
         int count = await blacklistedIpService.GetCount();
-        var blacklistedIps = await svc.GetBlacklistedAddresses(count);
+        var blacklistedIps = await blacklistedIpService.GetBlacklistedAddresses(count);
         foreach (var blacklistedIp in blacklistedIps)
         {
             blacklistedIpCache.AddOrUpdate(blacklistedIp);
@@ -82,9 +81,8 @@ public class BlacklistedIpBackgroundService : BackgroundService
 
         try
         {
-            IBlacklistedIpService svc = blacklistedIpService;
             int count = await blacklistedIpService.GetCount();
-            var blacklistedIps = (await svc.GetBlacklistedAddresses(count)).ToList();
+            var blacklistedIps = (await blacklistedIpService.GetBlacklistedAddresses(count)).ToList();
             
             foreach (var blacklistedIp in blacklistedIps)
             {

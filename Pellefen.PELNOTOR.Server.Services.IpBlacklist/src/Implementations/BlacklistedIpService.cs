@@ -112,11 +112,9 @@ public class BlacklistedIpService : IBlacklistedIpService
 
         _blacklistedIpCache.AddOrUpdate(record);
 
-        var dtoRec = record.ToDto();
-
         // The database write comes after the cache update, so if it throws, the cache already
         // holds the incremented count.
-        await _blacklistedIpRepository.AddOrUpdate(dtoRec);
+        await _blacklistedIpRepository.AddOrUpdate(record.ToDto());
         
         _logger.LogInformation("Registered failure attempt for IP {IpAddress}. Total attempts: {Attempts}",
             ipAddress, record.FailureAttempts);
