@@ -25,9 +25,7 @@ public class ConfigSerializer<T> where T : class
             }
 
             var fileContent = await File.ReadAllTextAsync(filePath);
-            var person = JsonSerializer.Deserialize<T>(fileContent);
-
-            return person;
+            return JsonSerializer.Deserialize<T>(fileContent);
         }
         finally
         {

@@ -7,19 +7,19 @@ namespace Pellefen.PELNOTOR.Server.Common.Factory
 {
     public class CommonFactory : ICommonFactory
     {
-        private string _commonDepenciesFolderPath;
+        private string _commonDependenciesFolderPath;
         private readonly List<CommonLoadContext> _contexts;
 
         public CommonFactory(string dependenciesDefaultFolderPath)
         {
-            _commonDepenciesFolderPath = dependenciesDefaultFolderPath;
+            _commonDependenciesFolderPath = dependenciesDefaultFolderPath;
             _contexts = new List<CommonLoadContext>();
         }
 
         public void LoadDependencies(string dependencyPath = null)
         {
             if (dependencyPath == null)
-                dependencyPath = _commonDepenciesFolderPath;
+                dependencyPath = _commonDependenciesFolderPath;
 
             foreach (var folder in
                 new DirectoryInfo(dependencyPath).GetDirectories())
