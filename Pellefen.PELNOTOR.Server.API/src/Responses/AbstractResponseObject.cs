@@ -36,10 +36,10 @@ public abstract class AbstractResponseObject<T> where T : AbstractResponseObject
     {
         // Uses the short type name, so for a generic subclass like "CollectionResponse`1" the
         // prefix is still "Collection".
-        var genericType = typeof(T).Name;
+        var typeName = typeof(T).Name;
         // Takes the text before the first "Response", e.g. "ValueResponse`1" gives "Value". T's
         // name must contain "Response" or IndexOf returns -1 and the range throws.
-        ResponseType = genericType[..genericType.IndexOf("Response", StringComparison.Ordinal)];
+        ResponseType = typeName[..typeName.IndexOf("Response", StringComparison.Ordinal)];
     }
 
     /// <summary>
