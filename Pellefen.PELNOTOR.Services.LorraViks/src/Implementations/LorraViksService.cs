@@ -67,9 +67,9 @@ public class LorraViksService : ILorraViksService
             );
     }
 
-    public async Task<IEnumerable<TaskModel>> GetEnabledTasksByNetworkAddress(int serialNumber)
+    public async Task<IEnumerable<TaskModel>> GetEnabledTasksByNetworkAddress(int networkAddress)
     {
-        return (await _tasksRepository.GetEnabledTasksByNetworkAddress(serialNumber))
+        return (await _tasksRepository.GetEnabledTasksByNetworkAddress(networkAddress))
             .Select(record =>
             {
                 var result = record.ToEntity();

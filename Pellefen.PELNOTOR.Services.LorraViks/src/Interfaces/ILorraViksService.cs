@@ -11,9 +11,9 @@ public interface ILorraViksService
     Task<IEnumerable<TaskModel>> GetEnabledTasks();
 
     /// <summary>
-    /// Matches tasks whose target network addresses include the given serial number.
+    /// Matches tasks whose target network addresses include the given network address.
     /// </summary>
-    Task<IEnumerable<TaskModel>> GetEnabledTasksByNetworkAddress(int serialNumber);
+    Task<IEnumerable<TaskModel>> GetEnabledTasksByNetworkAddress(int networkAddress);
 
     Task<TaskModel> CreateTask(TaskModel model);
     Task<TaskModel> UpdateTask(TaskModel model);
